@@ -84,7 +84,7 @@ namespace FlashNBurn
 			
 			byte [] Buffer = new byte[This.Length / 2];
 
-			for (int i = 0 ; i < This.Length / 2 ; i++)
+			for (int i = 0 ; i < Buffer.Length ; i++)
 			{
 				Buffer[i] = Byte.Parse(This.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
 				if (This.Length > 2) This = This.Substring(2);
