@@ -18,11 +18,12 @@ namespace FlashNBurn
 				WriteBuffer[2] = Serial.GetChecksum(WriteBuffer);
 
 				// 27SF256 uses a different first byte, so the checksum is recomputed over the new
-				// bytes.
+				// bytes, with the old checksum cleared first.
 				if (FrmMain.Main.ChipModel == "27SF256")
 				{
 					WriteBuffer[0] = Convert.ToByte('6');
 					WriteBuffer[1] = Convert.ToByte('E');
+					WriteBuffer[2] = 0;
 					WriteBuffer[2] = Serial.GetChecksum(WriteBuffer);
 				}
 				
