@@ -35,6 +35,7 @@ namespace FlashNBurn
 		public void Log_This(string Text)
 		{
 			textBox_Log.AppendText(Text + Environment.NewLine);
+			textBox_Log.Update();
 		}
 
 		public void Log_Separator()
