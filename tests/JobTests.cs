@@ -168,6 +168,8 @@ namespace FlashNBurn.Tests
 			Assert.Contains("does not fit", Window.Run(Chip27C256, null, Main => Main.button_Write));
 			Window.On(Main => { Main.Buffer = new byte[0x10000]; Main.Reset_File_Infos(false, "test"); return 0; });
 			Assert.Contains("does not fit", Window.Run(Chip27C256, null, Main => Main.button_Write));
+			Window.On(Main => Main.textBox_BufferStart.Text = "");
+			Assert.Contains("Buffer range is empty or not hex", Window.Run(Chip27C256, null, Main => Main.button_Verify));
 			Assert.Equal("", Window.On(Main => Main.Mode));
 		}
 	}
