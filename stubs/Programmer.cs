@@ -49,7 +49,10 @@ class Programmer
 	{
 		for (int i = 0; i < Chip.Length; i++) Chip[i] = 0xFF;
 		if (!string.IsNullOrEmpty(Image) && File.Exists(Image))
-			Array.Copy(File.ReadAllBytes(Image), Chip, Math.Min(Chip.Length, (int)new FileInfo(Image).Length));
+		{
+			byte[] Loaded = File.ReadAllBytes(Image);
+			Array.Copy(Loaded, Chip, Math.Min(Chip.Length, Loaded.Length));
+		}
 		byte Hardware = (byte)(Environment.GetEnvironmentVariable("PROGRAMMER_HARDWARE") == "1" ? 0x01 : 0x05);
 
 		while (true)
@@ -73,8 +76,9 @@ class Programmer
 				if (Command == 'R')
 				{
 					byte[] Frame = Next(4); // 0, high, low, sum
+					int Address = (Frame[1] << 8) | Frame[2];
 					byte[] Block = new byte[256];
-					Array.Copy(Chip, (Frame[1] << 8) | Frame[2], Block, 0, Math.Min(256, Chip.Length - ((Frame[1] << 8) | Frame[2])));
+					Array.Copy(Chip, Address, Block, 0, Math.Min(256, Chip.Length - Address));
 					Answer(Block);
 					Answer(Sum(Block, 256));
 				}
@@ -85,7 +89,8 @@ class Programmer
 					Frame[1] = Command;
 					Array.Copy(Next(260), 0, Frame, 2, 260);
 					if (Sum(Frame, 261) != Frame[261]) { Answer((byte)'N'); continue; }
-					Array.Copy(Frame, 5, Chip, (Frame[3] << 8) | Frame[4], Math.Min(256, Chip.Length - ((Frame[3] << 8) | Frame[4])));
+					int Address = (Frame[3] << 8) | Frame[4];
+					Array.Copy(Frame, 5, Chip, Address, Math.Min(256, Chip.Length - Address));
 					Save();
 					Answer((byte)'O');
 				}
