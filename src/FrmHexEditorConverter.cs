@@ -12,9 +12,9 @@ namespace FlashNBurn
 		private void textBox1_TextChanged(object sender, System.EventArgs e)
 		{
 			byte [] Tableau = HexToBytesArray(textBox1.Text);
-			// ASCII gives exactly one char per byte, so PhraseD lines up with Tableau by index.
-			// Bytes above 127 come out as '?'.
-			char [] PhraseD = System.Text.Encoding.ASCII.GetString(Tableau, 0, Tableau.Length).ToCharArray();
+			// Latin-1 gives exactly one char per byte, so PhraseD lines up with Tableau by index,
+			// and each char's code is its byte, as CharToBytesArray reads it back.
+			char [] PhraseD = System.Text.Encoding.GetEncoding("iso-8859-1").GetString(Tableau, 0, Tableau.Length).ToCharArray();
 			string Phrase = "";
 			string PhraseChar = "";
 
@@ -32,7 +32,7 @@ namespace FlashNBurn
 		private void textBox2_TextChanged(object sender, System.EventArgs e)
 		{
 			byte [] Tableau = DecToBytesArray(textBox2.Text);
-			char [] PhraseD = System.Text.Encoding.ASCII.GetString(Tableau, 0, Tableau.Length).ToCharArray();
+			char [] PhraseD = System.Text.Encoding.GetEncoding("iso-8859-1").GetString(Tableau, 0, Tableau.Length).ToCharArray();
 			string Phrase = "";
 			string PhraseChar = "";
 
@@ -97,12 +97,12 @@ namespace FlashNBurn
 
 		/// <summary>
 		/// Splits on commas after removing spaces: "65, 66" gives {65, 66}. Each item must be 0 to
-		/// 255, and an empty item throws.
+		/// 255; empty items are skipped, so "" gives {} and "65," gives {65}.
 		/// </summary>
 		private byte[] DecToBytesArray(string This)
 		{
 			This = This.Replace(" ", "");
-			string [] TextArray = This.Split(',');
+			string [] TextArray = This.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 			byte [] Buffer = new byte[TextArray.Length];
 				
 			for (int i = 0 ; i < TextArray.Length ; i++)

@@ -31,12 +31,16 @@ namespace FlashNBurn.Tests
 			{
 				Main.button_Converter.PerformClick();
 				Form Converter = Application.OpenForms.OfType<FrmHexEditorConverter>().Last();
-				Converter.Controls["textBox1"].Text = "41, 42";
-				string[] Texts = { Converter.Controls["textBox2"].Text, Converter.Controls["textBox3"].Text, Converter.Icon == null ? "" : "icon" };
+				Func<string, string, string> Type = (Box, Text) =>
+				{
+					Converter.Controls[Box].Text = Text;
+					return string.Join(" | ", new[] { "textBox1", "textBox2", "textBox3" }.Select(Name => Converter.Controls[Name].Text));
+				};
+				string[] Texts = { Type("textBox1", "41, 42"), Type("textBox1", "41, C8"), Type("textBox2", "65, 200,"), Type("textBox1", ""), Converter.Icon == null ? "" : "icon" };
 				Converter.Close();
 				return Texts;
 			});
-			Assert.Equal(new[] { "65, 66", "AB", "icon" }, Boxes);
+			Assert.Equal(new[] { "41, 42 | 65, 66 | AB", "41, C8 | 65, 200 | A\u00C8", "41, C8 | 65, 200, | A\u00C8", " |  | ", "icon" }, Boxes);
 		}
 
 		[Fact]
