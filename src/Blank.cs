@@ -93,8 +93,6 @@ namespace FlashNBurn
 				// Offsets count from StartValue, so each block address is StartValue +
 				// CurrentIndex.
 				FrmMain.Main.CurrentIndex = 0;
-
-				FrmMain.Main.Buffer = new byte[FrmMain.Main.LoopIndex];
 			
 				FrmMain.Main.Log_This("Blank Check Chip...");
 

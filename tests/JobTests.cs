@@ -106,6 +106,7 @@ namespace FlashNBurn.Tests
 			Window.Burn(Chip27SF256, Data);
 			string Log = Window.Run(Chip27SF256, null, Main => Main.button_Blank);
 			Assert.Contains("Chip NOT BLANK" + Environment.NewLine + "Stopped at : 0x0123", Log);
+			Assert.Equal(Data, Window.On(Main => Main.Buffer));
 		}
 
 		[Fact]
