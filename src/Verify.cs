@@ -51,8 +51,8 @@ namespace FlashNBurn
                 // address, not the first.
                 for (int i = 0; i < FrmMain.Main.LoopingSize; i++)
                 {
-                    //Compare with file
-                    if (FrmMain.Main.Buffer[FrmMain.Main.CurrentIndex + i] != RetAdd[i])
+                    //Compare with file; chip bytes past the end of the buffer don't match it
+                    if (FrmMain.Main.CurrentIndex + i >= FrmMain.Main.Buffer.Length || FrmMain.Main.Buffer[FrmMain.Main.CurrentIndex + i] != RetAdd[i])
                     {
                         // Reports the chip address, i.e. the start offset plus the index inside
                         // the block.

@@ -56,9 +56,9 @@ namespace FlashNBurn
                 // StartValue.
                 int BufferStartAddress = int.Parse(FrmMain.Main.textBox_BufferStart.Text, System.Globalization.NumberStyles.HexNumber);
 
-                //Put data in array from Buffer
+                //Put data in array from Buffer, and 0xFF (erased) past the end of the buffer range
                 for (int i = 0; i < FrmMain.Main.LoopingSize; i++)                       //Data
-                    ToSend[i + BufferOffset] = FrmMain.Main.Buffer[FrmMain.Main.CurrentIndex + BufferStartAddress + i];
+                    ToSend[i + BufferOffset] = FrmMain.Main.CurrentIndex + i < FrmMain.Main.LoopIndex ? FrmMain.Main.Buffer[FrmMain.Main.CurrentIndex + BufferStartAddress + i] : (byte)0xFF;
 
                 // The checksum covers every byte before the last slot, including unused zero
                 // padding. It always goes in the final slot, whatever LoopingSize is.

@@ -137,6 +137,10 @@ namespace FlashNBurn.Tests
 			Window.On(Main => Main.Buffer[0x1234] ^= 0xFF);
 			string Log = Window.Run(Chip27C256, null, Main => Main.button_Verify);
 			Assert.Contains("Chip NOT SAME AS BUFFER" + Environment.NewLine + "Stopped at : 0x1234", Log);
+
+			Assert.Contains("Write successful", Window.Burn(Chip27C256, Pattern(0x1F0)));
+			Assert.Equal(Pattern(0x1F0), Window.ChipImage().Take(0x1F0));
+			Assert.Contains("Chip NOT SAME AS BUFFER", Window.Run(Chip27C256, null, Main => Main.button_Verify));
 		}
 
 		[Fact]
