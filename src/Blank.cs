@@ -42,6 +42,7 @@ namespace FlashNBurn
 				{
 					FrmMain.Main.Log_This("Checksum Error at : 0x" + (FrmMain.Main.StartValue + FrmMain.Main.CurrentIndex).ToString("X4") + ", Checksum : " + Checksum.ToString() + " != " + ReadChecksum.ToString());
 					FrmMain.Main.DisableRunning();
+					return;
 				}
 				
 				bool NotBlank = true;

@@ -38,10 +38,10 @@ namespace FlashNBurn
                 //Checksum compare
                 if (RetAddCS != RetAddCSC)
                 {
-                    // A checksum error stops the run, but the data comparison below still runs for
-                    // this block.
+                    // A checksum error stops the run before this block's data is compared.
                     FrmMain.Main.Log_This("Checksum Error at : 0x" + (FrmMain.Main.StartValue + FrmMain.Main.CurrentIndex).ToString("X4") + ", Checksum : " + RetAddCS.ToString() + " != " + RetAddCSC.ToString());
                     FrmMain.Main.DisableRunning();
+                    return;
                 }
 
                 //Verify values
