@@ -71,9 +71,9 @@ namespace FlashNBurn
 				{
 					// With checkBox1 ticked, each block is logged. Otherwise "Chip is Blank" is
 					// logged once, on the last block: with LoopIndex 0x10000 and LoopingSize
-					// 0x100, only 0xFF00 is above 0xFEFF.
+					// 0x100, only 0xFF00 reaches 0xFF00.
 					if (FrmMain.Main.checkBox1.Checked) FrmMain.Main.Log_This("Blank successful at : 0x" + (FrmMain.Main.StartValue + FrmMain.Main.CurrentIndex).ToString("X4"));
-					else if (FrmMain.Main.CurrentIndex >= FrmMain.Main.LoopIndex - FrmMain.Main.LoopingSize - 1) FrmMain.Main.Log_This("Chip is Blank");
+					else if (FrmMain.Main.CurrentIndex >= FrmMain.Main.LoopIndex - FrmMain.Main.LoopingSize) FrmMain.Main.Log_This("Chip is Blank");
 				}
 
 				FrmMain.Main.CurrentIndex += FrmMain.Main.LoopingSize;

@@ -74,10 +74,10 @@ namespace FlashNBurn
                 if (RetAddCS == RetAddCSC)
                 {
                     // With the debug box off, only the last block logs success. The threshold sits
-                    // one block plus one byte before the end.
+                    // one block before the end.
                     if (FrmMain.Main.checkBox1.Checked)
                         FrmMain.Main.Log_This("Read successful at : 0x" + startbyte + "  (" + FrmMain.Main.GetTimeMillis().ToString() + "ms)");
-                    else if (FrmMain.Main.CurrentIndex >= (FrmMain.Main.LoopIndex - FrmMain.Main.LoopingSize - 1))
+                    else if (FrmMain.Main.CurrentIndex >= (FrmMain.Main.LoopIndex - FrmMain.Main.LoopingSize))
                         FrmMain.Main.Log_This("Read successful");
                 }
                 else

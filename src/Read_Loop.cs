@@ -50,7 +50,7 @@ namespace FlashNBurn
 				if( Calculated_Cs == ChecksumRead){
 					
 					if(FrmMain.Main.checkBox1.Checked) FrmMain.Main.Log_This("Read successful at : 0x"+ (FrmMain.Main.StartValue + FrmMain.Main.CurrentIndex).ToString("X4"));
-					else if(FrmMain.Main.CurrentIndex >= FrmMain.Main.LoopIndex - FrmMain.Main.LoopingSize - 1) {
+					else if(FrmMain.Main.CurrentIndex >= FrmMain.Main.LoopIndex - FrmMain.Main.LoopingSize) {
 						
 						FrmMain.Main.Log_This("Read successful");
 						

@@ -85,7 +85,7 @@ namespace FlashNBurn
                 {
                     if (FrmMain.Main.checkBox1.Checked)
                         FrmMain.Main.Log_This("Write successful at : 0x" + (FrmMain.Main.StartValue + FrmMain.Main.CurrentIndex).ToString("X4") + "  (" + FrmMain.Main.GetTimeMillis().ToString() + "ms)");
-                    else if (FrmMain.Main.CurrentIndex >= (FrmMain.Main.LoopIndex - FrmMain.Main.LoopingSize - 1))
+                    else if (FrmMain.Main.CurrentIndex >= (FrmMain.Main.LoopIndex - FrmMain.Main.LoopingSize))
                         FrmMain.Main.Log_This("Write successful");
                 }
 
