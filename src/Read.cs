@@ -16,8 +16,8 @@ namespace FlashNBurn
                 // Address is formatted as four hex digits and split into a high and a low byte,
                 // e.g. 0x1A30 gives 0x1A and 0x30. An address above 0xFFFF gives five digits and
                 // only the first four are used.
-                byte loop = byte.Parse(startbyte[0].ToString() + startbyte[1].ToString(), System.Globalization.NumberStyles.HexNumber);
-                byte looploop = byte.Parse(startbyte[2].ToString() + startbyte[3].ToString(), System.Globalization.NumberStyles.HexNumber);
+                byte AddressHigh = byte.Parse(startbyte[0].ToString() + startbyte[1].ToString(), System.Globalization.NumberStyles.HexNumber);
+                byte AddressLow = byte.Parse(startbyte[2].ToString() + startbyte[3].ToString(), System.Globalization.NumberStyles.HexNumber);
 
                 byte[] ToSend = new byte[6];
                 // The "BMulator" frame has no chip-select byte, so it is five bytes long and the
@@ -28,8 +28,8 @@ namespace FlashNBurn
                     ToSend[0] = FrmMain.Main.ChipByte; //Select Chip
                     ToSend[1] = System.Convert.ToByte('R'); //Read mode
                     ToSend[2] = 0x00; //Chip Hi
-                    ToSend[3] = loop; //Chip Mid
-                    ToSend[4] = looploop; //Chip Low
+                    ToSend[3] = AddressHigh; //Chip Mid
+                    ToSend[4] = AddressLow; //Chip Low
                     // The checksum is the byte sum of the first five bytes, taken while the last
                     // slot is still zero, so the zero adds nothing.
                     ToSend[5] = Serial.GetChecksum(ToSend); //Checksum
@@ -39,8 +39,8 @@ namespace FlashNBurn
                     ToSend = new byte[5];
                     ToSend[0] = System.Convert.ToByte('R'); //Read mode
                     ToSend[1] = 0x00; //Chip Hi
-                    ToSend[2] = loop; //Chip Mid
-                    ToSend[3] = looploop; //Chip Low
+                    ToSend[2] = AddressHigh; //Chip Mid
+                    ToSend[3] = AddressLow; //Chip Low
                     ToSend[4] = Serial.GetChecksum(ToSend); //Checksum
                 }
 

@@ -15,23 +15,23 @@ namespace FlashNBurn
 				
 				FrmMain.Main.progressBar1.Value = FrmMain.Main.CurrentIndex * 100 / FrmMain.Main.LoopIndex;
 				
-				int nb = FrmMain.Main.StartValue + FrmMain.Main.CurrentIndex;
+				int Address = FrmMain.Main.StartValue + FrmMain.Main.CurrentIndex;
 				
-				string howmany = nb.ToString("X4");
+				string startbyte = Address.ToString("X4");
 				
 				// Splits the 16-bit address into high then low byte, e.g. 0x1A3C gives 0x1A and
 				// 0x3C; addresses above 0xFFFF give more than four digits and only the first four
 				// are used.
-				byte octet1 = Byte.Parse( howmany[0].ToString() + howmany[1].ToString(), System.Globalization.NumberStyles.HexNumber);
-				byte octet2 = Byte.Parse( howmany[2].ToString() + howmany[3].ToString(), System.Globalization.NumberStyles.HexNumber);
+				byte AddressHigh = Byte.Parse( startbyte[0].ToString() + startbyte[1].ToString(), System.Globalization.NumberStyles.HexNumber);
+				byte AddressLow = Byte.Parse( startbyte[2].ToString() + startbyte[3].ToString(), System.Globalization.NumberStyles.HexNumber);
 				
 				byte[] Tosend = new byte[6];
 				
 				Tosend[0] = FrmMain.Main.ChipByte;
 				Tosend[1] = Convert.ToByte('R');    //52
 				Tosend[2] = 0;                      //00
-				Tosend[3] = octet1;                 //XX
-				Tosend[4] = octet2;                 //XX
+				Tosend[3] = AddressHigh;            //XX
+				Tosend[4] = AddressLow;             //XX
 				// The checksum covers the whole array, including byte 5 which is still zero here.
 				Tosend[5] = Serial.GetChecksum(Tosend);
 				

@@ -12,16 +12,16 @@ namespace FlashNBurn
                 //Get start address and looping bytes
                 string startbyte = (FrmMain.Main.CurrentIndex + FrmMain.Main.StartValue).ToString("X4");
                 // Same address split as Read: four hex digits become a mid and a low byte.
-                byte loop = byte.Parse(startbyte[0].ToString() + startbyte[1].ToString(), System.Globalization.NumberStyles.HexNumber);
-                byte looploop = byte.Parse(startbyte[2].ToString() + startbyte[3].ToString(), System.Globalization.NumberStyles.HexNumber);
+                byte AddressHigh = byte.Parse(startbyte[0].ToString() + startbyte[1].ToString(), System.Globalization.NumberStyles.HexNumber);
+                byte AddressLow = byte.Parse(startbyte[2].ToString() + startbyte[3].ToString(), System.Globalization.NumberStyles.HexNumber);
 
                 // Always builds the six-byte chip-select frame, with no separate "BMulator" form.
                 byte[] ToSend = new byte[6];
                 ToSend[0] = FrmMain.Main.ChipByte; //Select Chip
                 ToSend[1] = System.Convert.ToByte('R'); //Read mode
                 ToSend[2] = 0x00; //Chip Hi
-                ToSend[3] = loop; //Chip Mid
-                ToSend[4] = looploop; //Chip Low
+                ToSend[3] = AddressHigh; //Chip Mid
+                ToSend[4] = AddressLow; //Chip Low
                 ToSend[5] = Serial.GetChecksum(ToSend); //Checksum
 
                 Serial.Write(ToSend);

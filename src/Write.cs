@@ -22,8 +22,8 @@ namespace FlashNBurn
                 string startbyte = (FrmMain.Main.CurrentIndex + FrmMain.Main.StartValue).ToString("X4");
                 // Same address split as Read: the chip address is made of a zero high byte, then
                 // these mid and low bytes.
-                byte loop = byte.Parse(startbyte[0].ToString() + startbyte[1].ToString(), System.Globalization.NumberStyles.HexNumber);
-                byte looploop = byte.Parse(startbyte[2].ToString() + startbyte[3].ToString(), System.Globalization.NumberStyles.HexNumber);
+                byte AddressHigh = byte.Parse(startbyte[0].ToString() + startbyte[1].ToString(), System.Globalization.NumberStyles.HexNumber);
+                byte AddressLow = byte.Parse(startbyte[2].ToString() + startbyte[3].ToString(), System.Globalization.NumberStyles.HexNumber);
 
                 //Declare sending array
                 int BufferOffset = 5;
@@ -36,8 +36,8 @@ namespace FlashNBurn
                     ToSend[0] = FrmMain.Main.ChipByte;                                      //Select Chip
                     ToSend[1] = System.Convert.ToByte('W');                                 //Write mode
                     ToSend[2] = 0x00;                                                       //Chip Hi
-                    ToSend[3] = loop;                                                       //Chip Mid
-                    ToSend[4] = looploop;                                                   //Chip Low
+                    ToSend[3] = AddressHigh;                                                //Chip Mid
+                    ToSend[4] = AddressLow;                                                 //Chip Low
                 }
                 else
                 {
@@ -48,8 +48,8 @@ namespace FlashNBurn
 
                     ToSend[0] = System.Convert.ToByte('W');                                 //Write mode
                     ToSend[1] = 0x00;                                                       //Chip Hi
-                    ToSend[2] = loop;                                                       //Chip Mid
-                    ToSend[3] = looploop;                                                   //Chip Low
+                    ToSend[2] = AddressHigh;                                                //Chip Mid
+                    ToSend[3] = AddressLow;                                                 //Chip Low
                 }
 
                 // The buffer start offset is added to the data source only. The chip address uses
