@@ -37,11 +37,11 @@ namespace FlashNBurn
 				
 				Serial.Write(Tosend);
 				
-				byte[] TosendR = new byte[FrmMain.Main.LoopingSize];
+				byte[] RetAdd = new byte[FrmMain.Main.LoopingSize];
 				
-				TosendR = Serial.ReadBytes(FrmMain.Main.LoopingSize); //on recupere les octets du PIC
+				RetAdd = Serial.ReadBytes(FrmMain.Main.LoopingSize); //on recupere les octets du PIC
 				
-				byte Calculated_Cs =  Serial.GetChecksum(TosendR);
+				byte Calculated_Cs =  Serial.GetChecksum(RetAdd);
 				
 				// The chip sends its checksum after the data chunk, so it must be read after
 				// ReadBytes.
@@ -67,31 +67,31 @@ namespace FlashNBurn
 				}
 				
 				// The chunk is copied into the buffer even when the checksum failed.
-				for (int i = 0; i < FrmMain.Main.LoopingSize; i++)   	FrmMain.Main.Buffer[FrmMain.Main.CurrentIndex + i] = TosendR[i]; //on copie les octets dans le buffer FULL
+				for (int i = 0; i < FrmMain.Main.LoopingSize; i++)   	FrmMain.Main.Buffer[FrmMain.Main.CurrentIndex + i] = RetAdd[i]; //on copie les octets dans le buffer FULL
 				
 				if(FrmMain.Main.checkBox1.Checked){
 					
-					string strinput = "Received :" + Environment.NewLine;
+					string ReceivedValues = "Received :" + Environment.NewLine;
 					
 					int r = 1;
 					
 					for (int i = 0; i < FrmMain.Main.LoopingSize; i++){
 						
-						strinput += TosendR[i].ToString("X2");
+						ReceivedValues += RetAdd[i].ToString("X2");
 						
-						if( (i < FrmMain.Main.LoopingSize-1)) strinput += ", ";
+						if( (i < FrmMain.Main.LoopingSize-1)) ReceivedValues += ", ";
 						
 						// Puts a line break after every 16 values, except after the last value.
 						if(r==16) {
 							
-							if( (i < FrmMain.Main.LoopingSize-1)) strinput += Environment.NewLine;
+							if( (i < FrmMain.Main.LoopingSize-1)) ReceivedValues += Environment.NewLine;
 							
 							r = 1;
 						}
 						else r++;
 						
 					}
-					FrmMain.Main.Log_This(strinput);
+					FrmMain.Main.Log_This(ReceivedValues);
 				}
 				
 				FrmMain.Main.CurrentIndex += FrmMain.Main.LoopingSize;    //on passe au shunk d'octets suivant,
