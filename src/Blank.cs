@@ -45,7 +45,7 @@ namespace FlashNBurn
 					return;
 				}
 				
-				bool NotBlank = true;
+				bool IsBlank = true;
 				int NotBlankOn = 0 ;
 				for (int i = 0 ; i < FrmMain.Main.LoopingSize ; i ++)
 				{
@@ -55,10 +55,10 @@ namespace FlashNBurn
 					{
 						Console.WriteLine((int)Buffer[i]);
 						NotBlankOn = FrmMain.Main.StartValue + FrmMain.Main.CurrentIndex + i;
-						NotBlank = false;
+						IsBlank = false;
 					}
 				}
-				if (NotBlank == false)
+				if (IsBlank == false)
 				{
 					FrmMain.Main.Log_This("Chip NOT BLANK");
 					FrmMain.Main.Log_This("Stopped at : 0x" + NotBlankOn.ToString("X4"));
