@@ -54,21 +54,21 @@ namespace FlashNBurn
 		{
 			byte [] Tableau = CharToBytesArray(textBox3.Text);
 			string Phrase = "";
-			string PhraseChar = "";
+			string PhraseDec = "";
 
 			for (int i = 0 ; i < Tableau.Length ; i++)
 			{
 				Phrase += Tableau[i].ToString("X2");
-				PhraseChar += Tableau[i].ToString();
+				PhraseDec += Tableau[i].ToString();
 				if (i != Tableau.Length - 1)
 				{
 					Phrase += ", ";
-					PhraseChar += ", ";
+					PhraseDec += ", ";
 				}
 			}
 
 			textBox1.Text = Phrase;
-			textBox2.Text = PhraseChar;	
+			textBox2.Text = PhraseDec;	
 
 		}
 		
