@@ -121,7 +121,7 @@ namespace FlashNBurn
 			byte [] Buffer = new byte[This.Length];
 
 			for (int i = 0 ; i < This.Length ; i++)
-				Buffer[i] = Convert.ToByte( Convert.ToChar(This[i]));
+				Buffer[i] = Convert.ToByte(This[i]);
 
 			return Buffer;
 		}
