@@ -33,8 +33,7 @@ namespace FlashNBurn
 				Serial.Write(WriteBuffer);
 
 				// The reply is LoopingSize data bytes followed by one checksum byte.
-				byte [] Buffer = new byte[FrmMain.Main.LoopingSize];
-				Buffer = Serial.ReadBytes(FrmMain.Main.LoopingSize);
+				byte [] Buffer = Serial.ReadBytes(FrmMain.Main.LoopingSize);
 				byte Checksum = Serial.GetChecksum(Buffer);
 				byte ReadChecksum = Serial.ReadByte();
 

@@ -24,7 +24,6 @@ namespace FlashNBurn
                 // checksum is one position earlier.
                 if (Serial.SerialHardware != "BMulator")
                 {
-                    ToSend = new byte[6];
                     ToSend[0] = FrmMain.Main.ChipByte; //Select Chip
                     ToSend[1] = System.Convert.ToByte('R'); //Read mode
                     ToSend[2] = 0x00; //Chip Hi
@@ -47,10 +46,8 @@ namespace FlashNBurn
                 //Try to flush serial
                 Serial.Write(ToSend);
                 //Read
-                byte[] RetAdd = new byte[FrmMain.Main.LoopingSize];
-                // Replaces the array allocated above. ReadBytes returns all 0xFF on timeout or
-                // error.
-                RetAdd = Serial.ReadBytes(FrmMain.Main.LoopingSize);
+                // ReadBytes returns all 0xFF on timeout or error.
+                byte[] RetAdd = Serial.ReadBytes(FrmMain.Main.LoopingSize);
 
                 //Get checksum of received bytes
                 byte RetAddCS = Serial.GetChecksum(RetAdd);

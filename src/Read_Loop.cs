@@ -37,9 +37,7 @@ namespace FlashNBurn
 				
 				Serial.Write(Tosend);
 				
-				byte[] RetAdd = new byte[FrmMain.Main.LoopingSize];
-				
-				RetAdd = Serial.ReadBytes(FrmMain.Main.LoopingSize); //on recupere les octets du PIC
+				byte[] RetAdd = Serial.ReadBytes(FrmMain.Main.LoopingSize); //on recupere les octets du PIC
 				
 				byte Calculated_Cs =  Serial.GetChecksum(RetAdd);
 				

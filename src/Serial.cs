@@ -139,8 +139,7 @@ namespace FlashNBurn
             VerifVers[1] = System.Convert.ToByte('V');
             Write(VerifVers);
 
-            byte[] HWVers = new byte[3];
-            HWVers = ReadBytes(3); //Wait for receive
+            byte[] HWVers = ReadBytes(3); //Wait for receive
 
             //Verify MinoVel version
             byte[] VerifFirm = new byte[2];
@@ -148,8 +147,7 @@ namespace FlashNBurn
             VerifFirm[1] = System.Convert.ToByte('F');
             Write(VerifFirm);
 
-            byte[] FirmvVers = new byte[2];
-            FirmvVers = ReadBytes(2); //Wait for receive
+            byte[] FirmvVers = ReadBytes(2); //Wait for receive
 
 
             // Parse HW version

@@ -27,8 +27,7 @@ namespace FlashNBurn
                 Serial.Write(ToSend);
 
                 //Read
-                byte[] RetAdd = new byte[FrmMain.Main.LoopingSize];
-                RetAdd = Serial.ReadBytes(FrmMain.Main.LoopingSize);
+                byte[] RetAdd = Serial.ReadBytes(FrmMain.Main.LoopingSize);
 
                 //Get checksum of received bytes
                 byte RetAddCS = Serial.GetChecksum(RetAdd);
