@@ -52,7 +52,7 @@ namespace FlashNBurn
 					// in the block.
 					if (Buffer[i] != 255)
 					{
-						Console.WriteLine((int)Buffer[i]);
+						Console.WriteLine(Buffer[i]);
 						NotBlankOn = FrmMain.Main.StartValue + FrmMain.Main.CurrentIndex + i;
 						IsBlank = false;
 					}
