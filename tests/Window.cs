@@ -55,11 +55,6 @@ namespace FlashNBurn.Tests
 			});
 		}
 
-		public static string LogFrom(int Start)
-		{
-			return On(Main => Main.textBox_Log.Text.Substring(Start));
-		}
-
 		/// <summary>
 		/// Runs a job as Start does and waits until it ends; returns what it logged.
 		/// </summary>
@@ -67,7 +62,7 @@ namespace FlashNBurn.Tests
 		{
 			int From = Start(Chip, ChipEnd, Button);
 			Until(Main => !Main.Running);
-			return LogFrom(From);
+			return On(Main => Main.textBox_Log.Text.Substring(From));
 		}
 
 		/// <summary>
